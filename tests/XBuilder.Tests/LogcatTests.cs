@@ -1,0 +1,35 @@
+using System.Text.Json.Nodes;
+using Bunit;
+using XBuilder.BLL;
+using XBuilder.Components;
+using Xunit;
+
+namespace XBuilder.Tests;
+
+public class LogcatTests : BunitContext
+{
+    [Theory]
+    [InlineData(DeviceType.Adnroid)]
+    [InlineData(DeviceType.HarmonyOS)]
+    public async Task ShowsTheLogWithProcessNamesUntilStopped(DeviceType type)
+    {
+        var device = await DeviceStubs.Device(type);
+        DeviceStubs.Edit(device, x => x["log"] = new JsonArray("12-14 02:41:20.123  1234  1250 I Boot: started", "12-14 02:41:21.456  4321  4330 D Demo: hello"));
+        var task = Store.Instance.Logcat(device);
+        var view = Render<Logcat>(x => x.Add(y => y.LogcatTask, task));
+
+        view.WaitForAssertion(() =>
+        {
+            Assert.Contains("system_server", view.Markup);
+            Assert.Contains("pid-4321", view.Markup);
+        }, TimeSpan.FromSeconds(10));
+        await view.Find("button").ClickAsync(new());
+        Assert.Empty(DeviceStubs.Read(device)["log"]!.AsArray());
+        Assert.DoesNotContain("system_server", view.Markup);
+
+        await task.Stop();
+        DeviceStubs.Edit(device, x => x["log"]!.AsArray().Add("12-14 02:41:22.000  1234  1250 I Boot: after stop"));
+        await Task.Delay(1000);
+        Assert.DoesNotContain("after stop", view.Markup);
+    }
+}
