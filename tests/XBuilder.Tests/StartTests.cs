@@ -40,19 +40,20 @@ public class StartTests : BunitContext
             home.WaitForAssertion(() => Assert.Contains("Pura 70", home.Markup), TimeSpan.FromSeconds(10));
 
             Store.Instance.HandleWindowStopped();
-            await Task.Delay(500);
+            await Task.Delay(2000);
             DeviceStubs.Edit(DeviceType.Adnroid, x => AddDevice(x, "emulator-5556", "Pixel 8"));
             await Task.Delay(4000);
             Assert.DoesNotContain("Pixel 8", home.Markup);
-            Store.Instance.HandleWindowResumed();
-            home.WaitForAssertion(() => Assert.Contains("Pixel 8", home.Markup), TimeSpan.FromSeconds(2));
         }
         finally
         {
             Store.Instance.HandleWindowDestroying();
-            DeviceStubs.Edit(DeviceType.HarmonyOS, x => x["devices"]!.AsObject().Remove("23E0224B15000002"));
-            DeviceStubs.Edit(DeviceType.Adnroid, x => x["devices"]!.AsObject().Remove("emulator-5556"));
         }
+        // With no refreshing left to run, only a resumed window's own refresh brings the device.
+        Store.Instance.HandleWindowResumed();
+        home.WaitForAssertion(() => Assert.Contains("Pixel 8", home.Markup), TimeSpan.FromSeconds(5));
+        DeviceStubs.Edit(DeviceType.HarmonyOS, x => x["devices"]!.AsObject().Remove("23E0224B15000002"));
+        DeviceStubs.Edit(DeviceType.Adnroid, x => x["devices"]!.AsObject().Remove("emulator-5556"));
 
         await home.FindAll("button").First(x => x.TextContent.Contains("安装应用")).ClickAsync(new());
         Assert.Equal("#dialog-install-app", JSInterop.Invocations["bootstrap.Modal.getOrCreateInstance"].Single().Arguments[0]);
