@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components.WebView;
 using Microsoft.Maui.Storage;
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.Json;
 using XBuilder.BLL;
 using XBuilder.BLL.Model.InspectModel;
 using Page = XBuilder.BLL.Model.InspectModel.Page;
@@ -11,6 +12,7 @@ namespace XBuilder;
 public partial class InspectorPage : ContentPage
 {
     WebSocketProxy? proxy;
+    string? proxyDebuggerUrl;
     public InspectorPage(Page page)
     {
         InitializeComponent();
@@ -39,8 +41,9 @@ public partial class InspectorPage : ContentPage
             }
             else if (e.Uri.AbsolutePath == "/" || e.Uri.AbsolutePath == "/index.html")
             {
-                string debuggerUrl = page.webSocketDebuggerUrl;
-                // The proxy is created only on the first load of the entry page.
+                string debuggerUrl = proxyDebuggerUrl ?? page.webSocketDebuggerUrl;
+                // The proxy is created only on the first load of the entry page; later loads reuse
+                // its URL.
                 if (proxy == null)
                 {
                     var useProxy = page.Inspect?.UseWebSocketProxyCallback?.Invoke(page.Inspect) ?? false;
@@ -57,7 +60,7 @@ public partial class InspectorPage : ContentPage
                                 Thread.Sleep(30);
                                 // Swaps in the proxy's port, e.g. ":9222/" becomes ":50000/" when
                                 // Start returns 50000.
-                                debuggerUrl = debuggerUrl.Replace($":{uri.Port}/", $":{port}/");
+                                debuggerUrl = proxyDebuggerUrl = debuggerUrl.Replace($":{uri.Port}/", $":{port}/");
                             }
                             catch
                             {
@@ -78,8 +81,9 @@ public partial class InspectorPage : ContentPage
         using var jsStream = await FileSystem.OpenAppPackageFileAsync("wwwroot/inspector.js");
         using var reader = new StreamReader(jsStream);
         string js = reader.ReadToEnd();
-        // The entry page is the bundled script followed by a call passing the debug URL.
-        js += $"inspector('{debuggerUrl}')";
+        // The entry page is the bundled script followed by a call passing the debug URL as a
+        // JavaScript string, with quotes and '<' escaped.
+        js += $"inspector({JsonSerializer.Serialize(debuggerUrl)})";
 
         string html = "<script>" + js + "</script>";
         return new MemoryStream(Encoding.UTF8.GetBytes(html));

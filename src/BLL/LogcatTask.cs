@@ -97,7 +97,12 @@ class LogcatTask : ILogcatTask, IAsyncDisposable
                 process.BeginOutputReadLine();
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // A process that could not start is dropped, so a later Start tries again.
+            LogCollection.Write(ex.Message);
+            this.logcatProcess = null;
+        }
     }
 
     public async Task Clear()

@@ -41,4 +41,29 @@ public class LaunchDebugTests
         Assert.False(await actor.Apply());
         Assert.Equal("链接地址应以 http:// 或 https:// 开头", actor.ErrorMessage);
     }
+
+    [Fact]
+    public async Task ShowsAFailedAppListing()
+    {
+        var device = await DeviceStubs.Device(DeviceType.HarmonyOS);
+        await Store.Instance.InstallApp(device, DeviceStubs.Package("com.example.odd.hap"));
+        DeviceStubs.Edit(device, x => x["packages"]!["com.example.odd"]!["debuggable"] = "yes");
+        var actor = new DialogLaunchDebugActor { Device = device, OnStateChanged = () => { } };
+
+        // The re-render goes through MAUI's MainThread, which is the host and throws here; this context takes
+        // what the async method throws.
+        SynchronizationContext.SetSynchronizationContext(new HostContext());
+        actor.ObtainDebugableApps();
+        SynchronizationContext.SetSynchronizationContext(null);
+        for (var i = 0; i < 100 && actor.ObtainDebugableAppsing; i++) await Task.Delay(100);
+        DeviceStubs.Edit(device, x => x["packages"]!.AsObject().Remove("com.example.odd"));
+
+        Assert.False(actor.ObtainDebugableAppsing);
+        Assert.Contains("Boolean", actor.ErrorMessage);
+    }
+
+    class HostContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => Record.Exception(() => d(state));
+    }
 }

@@ -32,4 +32,23 @@ public class LogcatTests : BunitContext
         await Task.Delay(1000);
         Assert.DoesNotContain("after stop", view.Markup);
     }
+
+    [Fact]
+    public async Task StartsAgainAfterTheToolCouldNotBeLaunched()
+    {
+        var device = await DeviceStubs.Device(DeviceType.Adnroid);
+        DeviceStubs.Edit(device, x => x["log"] = new JsonArray("12-14 02:41:20.123  1234  1250 I Boot: started"));
+        var task = Store.Instance.Logcat(device);
+        var tags = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        task.Output += x => tags.Enqueue(x.tag);
+
+        Environment.SetEnvironmentVariable("PATH", DeviceStubs.OriginalPath);
+        await task.Start();
+        Environment.SetEnvironmentVariable("PATH", DeviceStubs.Folder + Path.PathSeparator + DeviceStubs.OriginalPath);
+        await task.Start();
+
+        for (var i = 0; i < 100 && !tags.Contains("Boot"); i++) await Task.Delay(100);
+        await task.Stop();
+        Assert.Contains("Boot", tags);
+    }
 }

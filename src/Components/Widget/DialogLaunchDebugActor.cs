@@ -47,9 +47,17 @@ internal class DialogLaunchDebugActor : ActorBaseWithDevice
         SelectedApp = null;
 
         ObtainDebugableAppsing = true;
-        Apps = await Store.Instance.DebuggableApps(Device);
-        // An empty ChangeEventArgs has a null Value, so the saved or first app is selected.
-        PackageNameSelected(new ChangeEventArgs());
+        try
+        {
+            Apps = await Store.Instance.DebuggableApps(Device);
+            // An empty ChangeEventArgs has a null Value, so the saved or first app is selected.
+            PackageNameSelected(new ChangeEventArgs());
+        }
+        catch (Exception ex)
+        {
+            LogCollection.Write(ex.Message);
+            ErrorMessage = ex.Message;
+        }
         ObtainDebugableAppsing = false;
         // Called from async void, the re-render is marshalled to the main thread.
         MainThread.BeginInvokeOnMainThread(OnStateChanged);
