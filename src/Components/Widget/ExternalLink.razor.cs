@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
@@ -7,7 +5,7 @@ namespace XBuilder.Components.Widget
 {
     public class ExternalLink : ComponentBase
     {
-        private string iu = null!;
+        private string link = null!;
 
         /// <summary>
         /// Relative paths are resolved against the documentation host; blank values and values
@@ -16,8 +14,8 @@ namespace XBuilder.Components.Widget
         /// </summary>
         [Parameter] public required string Link
         {
-            get => string.IsNullOrWhiteSpace(iu) || iu.Contains("://") ? (iu ?? "") : $"https://docs.example{(iu.StartsWith('/') ? iu : '/' + iu)}";
-            set => iu = value;
+            get => string.IsNullOrWhiteSpace(link) || link.Contains("://") ? (link ?? "") : $"https://docs.example{(link.StartsWith('/') ? link : '/' + link)}";
+            set => link = value;
         }
         [Parameter] public required string Title { get; set; }
 
