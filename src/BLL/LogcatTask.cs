@@ -41,10 +41,10 @@ class LogcatTask : ILogcatTask, IAsyncDisposable
                 {
                     // Blocks the output handler for up to 2 seconds on the first line from each
                     // unseen pid, so later lines queue behind the lookup.
-                    var exec = this.exec.ExecAsync(new ExecBase.ExecRequest { DeviceKey = this.device.Key, Arguments = ["shell", $"ps --pid {line.p} -o name"], Timeout = 2000 }).Result;
-                    if (exec.IsSuccess)
+                    var result = this.exec.ExecAsync(new ExecBase.ExecRequest { DeviceKey = this.device.Key, Arguments = ["shell", $"ps --pid {line.p} -o name"], Timeout = 2000 }).Result;
+                    if (result.IsSuccess)
                     {
-                        var lines = exec.OutputLines().ToArray();
+                        var lines = result.OutputLines().ToArray();
                         // Only a header row plus exactly one name row counts as a match; any other
                         // shape falls back to the pid label.
                         if (lines.Length == 2)
