@@ -25,9 +25,8 @@ internal class DialogLaunchDebugActor : ActorBaseWithDevice
 
         if (SelectedApp == null && Apps.Any())
         {
-            // This key uses a literal "run-app" prefix, matching KeyRunApp, and is written after a
-            // successful launch.
-            packageName = Microsoft.Maui.Storage.Preferences.Get($"run-app-{Device.Key}", null) ?? Apps.First().PackageName;
+            // This key is written after a successful launch.
+            packageName = Microsoft.Maui.Storage.Preferences.Get($"{KeyRunApp}-{Device.Key}", null) ?? Apps.First().PackageName;
             SelectedApp = Apps.FirstOrDefault(x => x.PackageName == packageName) ?? Apps.First();
         }
 
@@ -86,7 +85,7 @@ internal class DialogLaunchDebugActor : ActorBaseWithDevice
         // previous choices stored.
         await Store.Instance.LaunchDebug(Device, SelectedApp, entryWebParameter);
 
-        Microsoft.Maui.Storage.Preferences.Set($"run-app-{Device.Key}", SelectedApp.PackageName);
+        Microsoft.Maui.Storage.Preferences.Set($"{KeyRunApp}-{Device.Key}", SelectedApp.PackageName);
         Microsoft.Maui.Storage.Preferences.Set($"{KeyRunApp}-{Device.Key}-{SelectedApp.PackageName}", EntryWebLink);
     }
 }
