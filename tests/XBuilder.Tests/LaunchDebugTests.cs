@@ -55,10 +55,10 @@ public class LaunchDebugTests
         SynchronizationContext.SetSynchronizationContext(new HostContext());
         actor.ObtainDebugableApps();
         SynchronizationContext.SetSynchronizationContext(null);
-        for (var i = 0; i < 100 && actor.ObtainDebugableAppsing; i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && actor.IsObtainingDebugableApps; i++) await Task.Delay(100);
         DeviceStubs.Edit(device, x => x["packages"]!.AsObject().Remove("com.example.odd"));
 
-        Assert.False(actor.ObtainDebugableAppsing);
+        Assert.False(actor.IsObtainingDebugableApps);
         Assert.Contains("Boolean", actor.ErrorMessage);
     }
 

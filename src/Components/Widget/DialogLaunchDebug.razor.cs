@@ -50,7 +50,7 @@ namespace XBuilder.Components.Widget
                 builder.OpenElement(12, "div");
                 builder.AddAttribute(13, "class", "mb-3");
                 builder.AddMarkupContent(14, "<label class=\"form-label\">调试应用 - 包名(名称)</label>");
-                if (current.ObtainDebugableAppsing)
+                if (current.IsObtainingDebugableApps)
                 {
                     builder.AddMarkupContent(15, "<div class=\"spinner-border spinner-border-sm d-inline-block ms-2\" role=\"status\"><span class=\"visually-hidden\">Loading…</span></div>");
                 }

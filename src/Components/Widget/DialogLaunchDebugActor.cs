@@ -11,7 +11,7 @@ internal class DialogLaunchDebugActor : ActorBaseWithDevice
     public IEnumerable<DebugableAppModel> Apps { get; set; } = [];
     public DebugableAppModel? SelectedApp { get; set; }
     public string EntryWebLink { get; set; } = "";
-    public bool ObtainDebugableAppsing { get; set; }
+    public bool IsObtainingDebugableApps { get; set; }
     public required Action OnStateChanged { get; set; }
 
     /// <summary>
@@ -45,7 +45,7 @@ internal class DialogLaunchDebugActor : ActorBaseWithDevice
         EntryWebLink = "";
         SelectedApp = null;
 
-        ObtainDebugableAppsing = true;
+        IsObtainingDebugableApps = true;
         try
         {
             Apps = await Store.Instance.DebuggableApps(Device);
@@ -57,7 +57,7 @@ internal class DialogLaunchDebugActor : ActorBaseWithDevice
             LogCollection.Write(ex.Message);
             ErrorMessage = ex.Message;
         }
-        ObtainDebugableAppsing = false;
+        IsObtainingDebugableApps = false;
         // Called from async void, the re-render is marshalled to the main thread.
         MainThread.BeginInvokeOnMainThread(OnStateChanged);
     }
