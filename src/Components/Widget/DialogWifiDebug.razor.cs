@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -70,10 +69,10 @@ namespace XBuilder.Components.Widget
                 // The IP is formatted and parsed with a null culture, which falls back to the
                 // current culture; the port below uses invariant culture so digits parse the same
                 // everywhere.
-                builder.AddAttribute(33, "value", BindConverter.FormatValue(actor.Ip, (CultureInfo?)null));
+                builder.AddAttribute(33, "value", BindConverter.FormatValue(actor.Ip, culture: null));
                 // Binding on change rather than input means the value is written only when the
                 // field loses focus or Enter is pressed.
-                builder.AddAttribute(34, "onchange", EventCallback.Factory.CreateBinder(this, value => actor.Ip = value, actor.Ip, (CultureInfo?)null));
+                builder.AddAttribute(34, "onchange", EventCallback.Factory.CreateBinder(this, value => actor.Ip = value, actor.Ip, culture: null));
                 // Tells the renderer that this handler updates the value attribute, so the browser
                 // copy is not overwritten by a stale render value.
                 builder.SetUpdatesAttributeName("value");
