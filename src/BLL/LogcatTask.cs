@@ -35,13 +35,13 @@ class LogcatTask : ILogcatTask, IAsyncDisposable
         {
             var line = new LogcatLineModel(e.Data ?? "");
             // Lines without a positive pid are passed on untagged.
-            if (line.p > 0)
+            if (line.pid > 0)
             {
-                if (!this.NameOfPid.TryGetValue(line.p, out string? processName))
+                if (!this.NameOfPid.TryGetValue(line.pid, out string? processName))
                 {
                     // Blocks the output handler for up to 2 seconds on the first line from each
                     // unseen pid, so later lines queue behind the lookup.
-                    var result = this.exec.ExecAsync(new ExecBase.ExecRequest { DeviceKey = this.device.Key, Arguments = ["shell", $"ps --pid {line.p} -o name"], Timeout = 2000 }).Result;
+                    var result = this.exec.ExecAsync(new ExecBase.ExecRequest { DeviceKey = this.device.Key, Arguments = ["shell", $"ps --pid {line.pid} -o name"], Timeout = 2000 }).Result;
                     if (result.IsSuccess)
                     {
                         var lines = result.OutputLines().ToArray();
@@ -54,13 +54,13 @@ class LogcatTask : ILogcatTask, IAsyncDisposable
                     }
                     if (string.IsNullOrWhiteSpace(processName))
                     {
-                        processName = $"pid-{line.p}";
+                        processName = $"pid-{line.pid}";
                     }
                     // Failed lookups are cached too, so a pid is queried at most once even when it
                     // has no name.
-                    this.NameOfPid[line.p] = processName;
+                    this.NameOfPid[line.pid] = processName;
                 }
-                line.n = processName;
+                line.processName = processName;
             }
             this.Output?.Invoke(line);
         };

@@ -12,7 +12,7 @@ public class LogcatLineModelTests
     {
         var line = new LogcatLineModel(text);
 
-        Assert.Equal(("12-14 02:41:20.123", 1234, 1250, level, tag, message), (line.time, line.p, line.t, line.level, line.tag, line.message));
+        Assert.Equal(("12-14 02:41:20.123", 1234, 1250, level, tag, message), (line.time, line.pid, line.tid, line.level, line.tag, line.message));
     }
 
     [Fact]
@@ -20,6 +20,6 @@ public class LogcatLineModelTests
     {
         var line = new LogcatLineModel("--------- beginning of main");
 
-        Assert.Equal((0, "--------- beginning of main"), (line.p, line.message));
+        Assert.Equal((0, "--------- beginning of main"), (line.pid, line.message));
     }
 }

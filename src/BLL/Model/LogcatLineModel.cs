@@ -12,15 +12,15 @@ public partial class LogcatLineModel
     /// <summary>
     /// The pid, 0 for a line that isn't a log entry.
     /// </summary>
-    public int p { get; set; }
-    public int t { get; set; }
+    public int pid { get; set; }
+    public int tid { get; set; }
     public string level { get; set; } = "";
     public string tag { get; set; } = "";
     public string message { get; set; } = "";
     /// <summary>
     /// The process name, which LogcatTask sets.
     /// </summary>
-    public string n { get; set; } = "";
+    public string processName { get; set; } = "";
 
     public LogcatLineModel(string line)
     {
@@ -31,8 +31,8 @@ public partial class LogcatLineModel
             return;
         }
         this.time = match.Groups[1].Value;
-        this.p = int.Parse(match.Groups[2].Value);
-        this.t = int.Parse(match.Groups[3].Value);
+        this.pid = int.Parse(match.Groups[2].Value);
+        this.tid = int.Parse(match.Groups[3].Value);
         this.level = match.Groups[4].Value;
         this.tag = match.Groups[5].Value.Trim();
         this.message = match.Groups[6].Value;
