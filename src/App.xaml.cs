@@ -4,9 +4,9 @@ public partial class App : Application
 {
 	public App()
 	{
-        string uDataFolder = Path.Combine(FileSystem.AppDataDirectory, "WebView2");
+        string userDataFolder = Path.Combine(FileSystem.AppDataDirectory, "WebView2");
         // Set before any WebView2 is created so its data folder applies.
-        Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", uDataFolder);
+        Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", userDataFolder);
         InitializeComponent();
 	}
 
