@@ -34,7 +34,7 @@ public partial class InspectorPage : ContentPage
                 if (path.EndsWith('/')) path += "index.html";
                 string ext = Path.GetExtension(path)?.ToLower() ?? "";
                 // Extensions not in MimeMap are sent as application/octet-stream.
-                string mimeType = MimeMap.TryGetValue(ext, out string mm) ? mm : "application/octet-stream";
+                string mimeType = MimeMap.TryGetValue(ext, out string? mapped) ? mapped : "application/octet-stream";
 
                 e.Handled = true;
                 e.SetResponse(200, "OK", mimeType, GetLocalStreamAsync($"wwwroot/inspector{path}"));
