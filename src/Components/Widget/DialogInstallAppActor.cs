@@ -41,7 +41,7 @@ internal class DialogInstallAppActor : ActorBaseWithDevice
 
         var pickResult = await Microsoft.Maui.Storage.FilePicker.PickAsync(new PickOptions
         {
-            FileTypes = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>?>
+            FileTypes = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
             {
                 { DevicePlatform.WinUI, exts },
                 { DevicePlatform.macOS, exts },
